@@ -1,4 +1,3 @@
-using AppStat.Windows.Enums;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -636,6 +635,13 @@ public sealed partial class Detail : Page, IDisposable
         SelectApplicationDetailRow(applicationDetailRowSelected);
     }
 
+    private void SelectApplicationDetailRow(ApplicationDetailRow row)
+    {
+        applicationDetailRowSelected = row;
+        // The graphs are redrawn at once with the new selection's theme, once there is a sample.
+        if (applicationDetail?.Logs.Count > 0) UpdateGraphs();
+    }
+
     private void DoubleTapEscapeOverlay(object sender, DoubleTappedRoutedEventArgs e)
     {
         EscapeOverlay();
@@ -746,6 +752,7 @@ public sealed partial class Detail : Page, IDisposable
     #region Disposable methods
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
+        Dispose();
     }
 
     public void Dispose()

@@ -1,0 +1,12 @@
+using Uno.UI.Hosting;
+
+namespace AppStat.Windows;
+
+public static class Program
+{
+    [STAThread]
+    public static void Main()
+    {
+        UnoPlatformHostBuilder.Create().App(() => new App()).UseX11().Build().Run();
+    }
+}
