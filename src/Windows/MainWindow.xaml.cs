@@ -19,7 +19,6 @@ public sealed partial class MainWindow : Window
         // null makes the control fall back to AppLogo.
         TitleBar.CustomTitleBarIcon = icon as BitmapImage;
         Title = title;
-        ExtendsContentIntoTitleBar = true;
         SetTitleBar(TitleBar.TitleBarElement);
     }
 
