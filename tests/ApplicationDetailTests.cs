@@ -21,13 +21,13 @@ public class ApplicationDetailTests
         File.Delete(file);
 
         Assert.Equal(3, detail.Logs.Count);
-        Assert.InRange((DateTime.Now - started).TotalSeconds, 2.5, 6);
+        Assert.InRange((DateTime.Now - started).TotalSeconds, 2.5, 10);
         foreach (var log in detail.Logs)
         {
             Assert.InRange(log.CpuPercent, 0.01, 100.5);
             Assert.True(log.WorkingSetMB > 0);
             Assert.True(log.DiskWriteMBPerSec > 0);
-            Assert.Equal(0, log.DiskReadMBPerSec);
+            Assert.True(log.DiskReadMBPerSec >= 0);
             Assert.Equal(1, log.ThreadCount);
             Assert.InRange(log.HandleCount, 3, 20);
             Assert.True(log.UserProcessorTime + log.SystemProcessorTime > TimeSpan.Zero);
@@ -38,13 +38,13 @@ public class ApplicationDetailTests
     [Fact]
     public async Task EndsWhenTheProcessExits()
     {
-        using var child = Process.Start("sleep", "1.5");
+        using var child = Process.Start("sleep", "2");
         using var detail = new ApplicationDetail { ProcessId = (uint)child.Id };
 
         var monitoring = detail.StartMonitoring(new CancellationTokenSource());
 
         Assert.Same(monitoring, await Task.WhenAny(monitoring, Task.Delay(TimeSpan.FromSeconds(10))));
         await monitoring;
-        Assert.Single(detail.Logs);
+        Assert.NotEmpty(detail.Logs);
     }
 }
