@@ -12,14 +12,12 @@ public sealed class ConnectedAnimationService
 
     public static ConnectedAnimationService GetForCurrentView() => Current;
 
-    public ConnectedAnimation PrepareToAnimate(string key, UIElement source) => animations[key] = new ConnectedAnimation(source);
+    public ConnectedAnimation PrepareToAnimate(string key, UIElement source) => animations[key] = new ConnectedAnimation();
 
     public ConnectedAnimation? GetAnimation(string key) => animations.Remove(key, out var animation) ? animation : null;
 }
 
-public sealed class ConnectedAnimation(UIElement source)
+public sealed class ConnectedAnimation
 {
-    public UIElement Source { get; } = source;
-
     public bool TryStart(UIElement destination) => false;
 }

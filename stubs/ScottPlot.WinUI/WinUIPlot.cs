@@ -40,13 +40,13 @@ public class WinUIPlot : UserControl
         Plot = new Plot();
     }
 
-    /// <summary>
-    /// This control hands no pointer input to the plot; Disable keeps it that way.
-    /// </summary>
     public class InputProcessor
     {
-        public bool IsEnabled { get; private set; }
-
-        public void Disable() => IsEnabled = false;
+        /// <summary>
+        /// This control hands no pointer input to the plot, so input is always off already.
+        /// </summary>
+        public void Disable()
+        {
+        }
     }
 }
