@@ -10,7 +10,7 @@ public class ApplicationDetailTests
     {
         // dd reads random bytes (processor time) and writes each block straight to disk.
         var file = Path.GetTempFileName();
-        using var child = Process.Start("dd", ["if=/dev/urandom", "of=" + file, "bs=4k", "count=25000", "oflag=dsync", "status=none"]);
+        using var child = Process.Start("dd", ["if=/dev/urandom", "of=" + file, "bs=4k", "count=250000", "oflag=dsync", "status=none"]);
         using var detail = new ApplicationDetail { ProcessId = (uint)child.Id };
         using var cancellation = new CancellationTokenSource();
         detail.Logs.CollectionChanged += (_, _) => { if (detail.Logs.Count == 3) cancellation.Cancel(); };
