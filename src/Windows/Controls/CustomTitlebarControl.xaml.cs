@@ -42,7 +42,7 @@ public sealed partial class CustomTitlebarControl : UserControl
         set => SetValue(CustomTitleBarIconProperty, value);
     }
 
-    public static readonly DependencyProperty CustomTitleBarIconProperty = DependencyProperty.Register(nameof(CustomTitleBarIcon), typeof(Microsoft.UI.Xaml.Media.Imaging.SvgImageSource), typeof(CustomTitlebarControl), new PropertyMetadata(null, OnCustomTitleBarIconChanged));
+    public static readonly DependencyProperty CustomTitleBarIconProperty = DependencyProperty.Register(nameof(CustomTitleBarIcon), typeof(Microsoft.UI.Xaml.Media.Imaging.BitmapImage), typeof(CustomTitlebarControl), new PropertyMetadata(null, OnCustomTitleBarIconChanged));
 
     private static void OnCustomTitleBarIconChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
