@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using System.Reflection;
+using AppStat.Windows;
+using AppStat.Windows.Views;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Xunit;
 
 namespace AppStat.Tests;
@@ -39,6 +44,46 @@ public sealed class ApplicationListTests : IDisposable
         var applications = WaitForBoth(new ApplicationList { SortBy = sortBy });
         var ours = applications.Where(a => a.ProcessName.StartsWith("appstat-test-")).Select(a => a.ProcessName);
         Assert.Equal(firstListed, ours.First());
+    }
+
+    [Fact]
+    public void RefreshClickedTwiceListsEachWindowOnce()
+    {
+        var home = StartedApp.Value;
+        WaitForBoth(new ApplicationList());
+        var refresh = typeof(Home).GetMethod("RefreshApplications", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        List<uint>? Listed() => OnUi(home.DispatcherQueue, () =>
+            (((ItemsRepeater)home.FindName("AppsContainer")).ItemsSource as List<ApplicationDetail>)?.Select(a => a.ProcessId).ToList());
+
+        // The second click comes while the first load still awaits an xterm's icon.
+        OnUi(home.DispatcherQueue, () => refresh.Invoke(home, [null, null]) ?? refresh.Invoke(home, [null, null]));
+        for (var attempt = 0; attempt < 100 && Listed()?.Contains((uint)first.Id) != true; attempt++) Thread.Sleep(100);
+        Thread.Sleep(1000);
+
+        var listed = Listed()!;
+        Assert.Contains((uint)first.Id, listed);
+        Assert.Equal(listed.Distinct(), listed);
+    }
+
+    // The program, started as its Main starts it, once for all tests, showing its list.
+    private static readonly Lazy<Home> StartedApp = new(() =>
+    {
+        new Thread(Program.Main) { IsBackground = true }.Start();
+        for (var attempt = 0; attempt < 300; attempt++)
+        {
+            Thread.Sleep(100);
+            if ((Application.Current as App)?.GetMainWindow() is { } window &&
+                OnUi(window.DispatcherQueue, () => (window.Content as FrameworkElement)?.FindName("ContentFrame") is Frame { Content: Home shown } ? shown : null) is { } home)
+                return home;
+        }
+        throw new TimeoutException("AppStat did not show its list");
+    });
+
+    private static T OnUi<T>(Microsoft.UI.Dispatching.DispatcherQueue dispatcher, Func<T> read)
+    {
+        var result = new TaskCompletionSource<T>();
+        dispatcher.TryEnqueue(() => result.SetResult(read()));
+        return result.Task.Result;
     }
 
     private List<ApplicationDetail> WaitForBoth(ApplicationList list)

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using AppStat.Windows;
 using Windows.ApplicationModel;
@@ -8,7 +9,12 @@ namespace AppStat.Tests;
 
 public class SettingsServiceTests
 {
-    static SettingsServiceTests() => UsePackageOf(typeof(Package), typeof(SettingsServiceTests).Assembly);
+    static SettingsServiceTests() => UsePackageOf(typeof(Package), typeof(SettingsService).Assembly);
+
+    // The tests keep their settings in a folder of their own, away from the user's AppStat settings.
+    [ModuleInitializer]
+    internal static void UseOwnDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "appstat-tests"));
 
     [Theory]
     [InlineData(true)]
@@ -29,12 +35,12 @@ public class SettingsServiceTests
     {
         var restart = new Restart();
         var package = restart.LoadFromAssemblyName(typeof(Package).Assembly.GetName()).GetType(typeof(Package).FullName!)!;
-        UsePackageOf(package, typeof(SettingsServiceTests).Assembly);
+        UsePackageOf(package, typeof(SettingsService).Assembly);
         var settings = restart.LoadFromAssemblyName(typeof(SettingsService).Assembly.GetName()).GetType(typeof(SettingsService).FullName!)!;
         return (bool)settings.GetProperty(setting)!.GetValue(null)!;
     }
 
-    // Uno's hosts name the app's package after the entry assembly when they start.
+    // Uno's hosts name the app's package after the entry assembly (AppStat) when they start.
     private static void UsePackageOf(Type package, Assembly assembly) =>
         package.GetMethod("SetEntryAssembly", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [assembly]);
 

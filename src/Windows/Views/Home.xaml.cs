@@ -16,6 +16,7 @@ public sealed partial class Home : Page, IDisposable
     private bool disposed;
     private readonly ApplicationList applicationList;
     private readonly List<ApplicationDetail> applicationDetails;
+    private int loadCount;
     #endregion
 
     #region Constructor
@@ -80,6 +81,7 @@ public sealed partial class Home : Page, IDisposable
     /// </summary>
     private async Task LoadApplications()
     {
+        var load = ++loadCount;
         // Clear the current list of applications.
         foreach (var applicationDetail in applicationDetails)
         {
@@ -106,15 +108,23 @@ public sealed partial class Home : Page, IDisposable
         // Add the new applications to the list.
         foreach (var application in applications)
         {
-            // Throws ArgumentException if the process has exited since it was listed, and that
-            // ends the whole load. The handle is disposed at the end of each loop pass and is not
-            // used otherwise.
-            using var process = System.Diagnostics.Process.GetProcessById((int)application.ProcessId);
+            // A process that has exited since it was listed is left out. The handle is disposed at
+            // once and is not used otherwise.
+            try
+            {
+                using var process = System.Diagnostics.Process.GetProcessById((int)application.ProcessId);
+            }
+            catch (ArgumentException)
+            {
+                continue;
+            }
             
             // Get the application icon.
             var appIcon = application.ExecutablePath;
 
             var iconSrc = await ApplicationIcons.GetAppIcon(appIcon);
+            // A later load has started meanwhile and cleared the list; it fills the list alone.
+            if (load != loadCount) return;
 
             applicationDetails.Add(new ApplicationDetail
             {
