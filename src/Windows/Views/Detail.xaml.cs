@@ -11,6 +11,7 @@ using ScottPlot.TickGenerators;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -300,7 +301,7 @@ public sealed partial class Detail : Page, IDisposable
 
     private void UpdateGraphs()
     {
-        if (Application.Current == null || applicationDetail == null || isDisposing) return;
+        if (Application.Current == null || applicationDetail == null || isDisposing || isDisposed) return;
 
         var appMetrics = applicationDetail.Logs;
 
@@ -459,14 +460,14 @@ public sealed partial class Detail : Page, IDisposable
                     log.Timestamp.ToString("O"),
                     EscapeCsvField(applicationDetail!.ProcessName),
                     EscapeCsvField(Environment.MachineName),
-                    log.CpuPercent.ToString("F4"),
-                    log.UserProcessorTime.TotalSeconds.ToString("F2"),
-                    log.SystemProcessorTime.TotalSeconds.ToString("F2"),
-                    log.WorkingSetMB.ToString("F2"),
+                    log.CpuPercent.ToString("F4", CultureInfo.InvariantCulture),
+                    log.UserProcessorTime.TotalSeconds.ToString("F2", CultureInfo.InvariantCulture),
+                    log.SystemProcessorTime.TotalSeconds.ToString("F2", CultureInfo.InvariantCulture),
+                    log.WorkingSetMB.ToString("F2", CultureInfo.InvariantCulture),
                     log.ThreadCount,
                     log.HandleCount,
-                    log.DiskReadMBPerSec.ToString("F4"),
-                    log.DiskWriteMBPerSec.ToString("F4")
+                    log.DiskReadMBPerSec.ToString("F4", CultureInfo.InvariantCulture),
+                    log.DiskWriteMBPerSec.ToString("F4", CultureInfo.InvariantCulture)
                 ])));
 
                 // Deferring updates lets the file provider hold off syncing until
@@ -760,8 +761,8 @@ public sealed partial class Detail : Page, IDisposable
         // This guard makes Dispose run once; later calls and calls made while it is running return
         // at once.
         if (isDisposed || isDisposing) return;
-        // isDisposing also makes UpdateGraphs bail out, so queued updates do not draw into plots
-        // that are being reset.
+        // isDisposing, and isDisposed after it, also make UpdateGraphs bail out, so queued updates
+        // do not draw into plots that are being or have been reset.
         isDisposing = true;
 
         try
