@@ -56,7 +56,11 @@ public sealed class ApplicationListTests : IDisposable
             (((ItemsRepeater)home.FindName("AppsContainer")).ItemsSource as List<ApplicationDetail>)?.Select(a => a.ProcessId).ToList());
 
         // The second click comes while the first load still awaits an xterm's icon.
-        OnUi(home.DispatcherQueue, () => refresh.Invoke(home, [null, null]) ?? refresh.Invoke(home, [null, null]));
+        OnUi(home.DispatcherQueue, () =>
+        {
+            refresh.Invoke(home, [null, null]);
+            return refresh.Invoke(home, [null, null]);
+        });
         for (var attempt = 0; attempt < 100 && Listed()?.Contains((uint)first.Id) != true; attempt++) Thread.Sleep(100);
         Thread.Sleep(1000);
 
