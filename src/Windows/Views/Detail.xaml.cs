@@ -21,7 +21,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Provider;
 using Windows.UI.Core;
 using WinRT.Interop;
-using static AppStat.Windows.Views.Detail;
 
 namespace AppStat.Windows.Views;
 
@@ -101,10 +100,10 @@ public sealed partial class Detail : Page, IDisposable
         DataContext = applicationDetail;
 
         ConnectedAnimationService animationService = ConnectedAnimationService.GetForCurrentView();
-        var animation = animationService.GetAnimation("IconAnimation");
-        animation?.TryStart(IconImage);
-        var animation2 = animationService.GetAnimation("TextBoxAnimation");
-        animation2?.TryStart(IconTextBox);
+        var iconAnimation = animationService.GetAnimation("IconAnimation");
+        iconAnimation?.TryStart(IconImage);
+        var textAnimation = animationService.GetAnimation("TextBoxAnimation");
+        textAnimation?.TryStart(IconTextBox);
 
         // Starting using the normal application UI
         UpdateUiView(ApplicationUiView.Normal);
@@ -225,12 +224,6 @@ public sealed partial class Detail : Page, IDisposable
 
     private void InitializeGraphs()
     {
-        var now = DateTime.Now;
-        var startTime = now.AddSeconds(-60);
-        var initialDates = Enumerable.Range(0, 60).Select(i => startTime.AddSeconds(i).ToOADate()).ToArray();
-        var zeroValues = new double[60];
-        Array.Fill(zeroValues, 0);
-
         using (plotLock.EnterScope())
         {
             ApplyPlotTheme(CpuPlot, applicationDetailRowSelected == ApplicationDetailRow.Cpu);
@@ -483,7 +476,7 @@ public sealed partial class Detail : Page, IDisposable
                     var contentDialog = new ContentDialog
                     {
                         Title = "Save Error",
-                        Content = $"File could not be saved.",
+                        Content = "File could not be saved.",
                         CloseButtonText = "OK",
                         XamlRoot = XamlRoot
                     };
@@ -624,10 +617,10 @@ public sealed partial class Detail : Page, IDisposable
 
             // Tapping the row that is already selected clears the selection, so taps toggle it on
             // and off.
-            var elementIndex = (applicationDetailRowSelected == tappedElement)
+            var selectedRow = (applicationDetailRowSelected == tappedElement)
                 ? ApplicationDetailRow.Undefined
                 : tappedElement;
-            SelectApplicationDetailRow(elementIndex);
+            SelectApplicationDetailRow(selectedRow);
         }
     }
 
