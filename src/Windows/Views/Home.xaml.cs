@@ -38,10 +38,10 @@ public sealed partial class Home : Page, IDisposable
             // The tags must follow the order of the ComboBoxItems in Home.xaml, because
             // SortApplications reads the sort order from the selected item's Tag. If fewer than
             // four items exist, no tag is set and choosing an item does nothing.
-            if (SortApplicationsControl.Items[0] is ComboBoxItem o) o.Tag = ApplicationListSort.NameAscending;
-            if (SortApplicationsControl.Items[1] is ComboBoxItem n) n.Tag = ApplicationListSort.NameDescending;
-            if (SortApplicationsControl.Items[2] is ComboBoxItem p) p.Tag = ApplicationListSort.ProcessIdAscending;
-            if (SortApplicationsControl.Items[3] is ComboBoxItem q) q.Tag = ApplicationListSort.ProcessIdDescending;
+            if (SortApplicationsControl.Items[0] is ComboBoxItem nameAscendingItem) nameAscendingItem.Tag = ApplicationListSort.NameAscending;
+            if (SortApplicationsControl.Items[1] is ComboBoxItem nameDescendingItem) nameDescendingItem.Tag = ApplicationListSort.NameDescending;
+            if (SortApplicationsControl.Items[2] is ComboBoxItem processIdAscendingItem) processIdAscendingItem.Tag = ApplicationListSort.ProcessIdAscending;
+            if (SortApplicationsControl.Items[3] is ComboBoxItem processIdDescendingItem) processIdDescendingItem.Tag = ApplicationListSort.ProcessIdDescending;
         }
 
         applicationList = new ApplicationList();
@@ -51,12 +51,8 @@ public sealed partial class Home : Page, IDisposable
     
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // This value is read but never used. The toggle follows only the stored user preference.
-        var isSystemDarkMode = Application.Current.RequestedTheme == ApplicationTheme.Dark;
-        
-        var isUserDarkModePreference = SettingsService.IsDarkModeEnabled;
-        
-        DarkModeToggle.IsOn = isUserDarkModePreference;
+        // The toggle follows the stored user preference, not the system theme.
+        DarkModeToggle.IsOn = SettingsService.IsDarkModeEnabled;
         AlwaysOnTopToggle.IsOn = SettingsService.IsAlwaysOnTop;
         
         if (SettingsService.IsAlwaysOnTop)
@@ -120,9 +116,7 @@ public sealed partial class Home : Page, IDisposable
             }
             
             // Get the application icon.
-            var appIcon = application.ExecutablePath;
-
-            var iconSrc = await ApplicationIcons.GetAppIcon(appIcon);
+            var iconSrc = await ApplicationIcons.GetAppIcon(application.ExecutablePath);
             // A later load has started meanwhile and cleared the list; it fills the list alone.
             if (load != loadCount) return;
 
@@ -215,7 +209,7 @@ public sealed partial class Home : Page, IDisposable
     {
         if (!disposed)
         {
-            if (disposing) // Dispose of managed resources.
+            if (disposing)
             {
                 // Dispose of managed resources.
                 foreach (var applicationDetail in applicationDetails)
@@ -268,7 +262,7 @@ public sealed partial class Home : Page, IDisposable
             
             mainWindow.RenderApplicationTheme(requestedTheme);
             
-            mainWindow?.ForceUIRefresh();
+            mainWindow.ForceUIRefresh();
         }
     }
 }
